@@ -1,0 +1,7 @@
+namespace SolteTec
+{
+    public interface ICloseMyApps
+    {
+        void closeApps();
+    }
+}

@@ -1,0 +1,8 @@
+namespace SolteTec
+{
+    public interface IDeviceInfo
+    {
+        string GetDeviceId();
+        string GetModel();
+    }
+}

@@ -1,0 +1,7 @@
+namespace SolteTec
+{
+    public interface IDownloadProcessor
+    {
+        void DownloadFromUrl(string url, string filename);
+    }
+}
