@@ -3,6 +3,7 @@ using Android.Content;
 using Android.Content.PM;
 using SolteTec.Droid;
 
+[assembly: Xamarin.Forms.Dependency(typeof(AppsVersion_Android))]
 namespace SolteTec.Droid
 {
   /// <summary>

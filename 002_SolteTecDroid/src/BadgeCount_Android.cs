@@ -2,6 +2,7 @@ using Android.App;
 using SolteTec.Droid;
 using ME.Leolin.Shortcutbadger;
 
+[assembly: Xamarin.Forms.Dependency(typeof(BadgeCount_Android))]
 namespace SolteTec.Droid
 {
   /// <summary>

@@ -1,6 +1,7 @@
 using Android.OS;
 using SolteTec.Droid;
 
+[assembly: Xamarin.Forms.Dependency(typeof(CloseMyApps_Android))]
 namespace SolteTec.Droid
 {
   /// <summary>

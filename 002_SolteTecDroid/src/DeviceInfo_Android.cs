@@ -1,8 +1,8 @@
-using Android.Provider;
 using SolteTec.Droid;
 using Plugin.DeviceInfo;
 using Xamarin.Forms;
 
+[assembly: Dependency(typeof(DeviceInfo_Android))]
 namespace SolteTec.Droid
 {
   internal class DeviceInfo_Android : IDeviceInfo

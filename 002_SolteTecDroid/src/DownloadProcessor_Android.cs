@@ -13,8 +13,8 @@ using Plugin.Permissions.Abstractions;
 
 using SolteTec.Droid;
 using Android.Webkit;
-using Android.Content.Res;
 
+[assembly: Xamarin.Forms.Dependency(typeof(DownloadProcessor_Android))]
 namespace SolteTec.Droid
 {
   public class DownloadProcessor_Android : IDownloadProcessor
