@@ -129,7 +129,7 @@ namespace PhoneStub
     {
       var words = line.Split(' ', 3);
       var page = TopPage;
-      if (DialogOpen && "type done focus tap pick link".Split(' ').Contains(words[0]))
+      if (OpenDialogs > 0 && "type done focus tap pick link".Split(' ').Contains(words[0]))
         throw new InputError("a dialog is open");
       T View<T>() where T : Element => page.FindByName<Element>(words[1]) as T ?? throw new InputError("no such view: " + words[1]);
       switch (words[0])
@@ -181,11 +181,11 @@ namespace PhoneStub
         Print($"[sheet] {s.Title}: {string.Concat(s.Buttons.Append(s.Destruction).Append(s.Cancel).Where(b => b != null).Select(b => $"[{b}] "))}");
     }
 
-    internal static bool DialogOpen => dialogs.Count > 0;
+    internal static int OpenDialogs => dialogs.Count;
 
     static void Answer(string button)
     {
-      if (!DialogOpen)
+      if (OpenDialogs == 0)
         throw new InputError("no dialog is open");
       var dialog = dialogs.Peek();
       if (dialog is AlertArguments a && (button == a.Accept || button == a.Cancel))
@@ -195,7 +195,7 @@ namespace PhoneStub
       else
         throw new InputError("the dialog has no button " + button);
       dialogs.Dequeue();
-      if (DialogOpen)
+      if (OpenDialogs > 0)
         PrintDialog();
     }
 
@@ -267,15 +267,15 @@ namespace PhoneStub
     public override void OperationCompleted() => Interlocked.Decrement(ref operations);
     public override SynchronizationContext CreateCopy() => this;
 
-    // Runs posted work until the app is idle, or a dialog waits and nothing else comes in.
+    // Runs posted work until the app is idle: nothing under way but the methods that await an open dialog.
     internal void RunUntilIdle()
     {
       while (!Phone.Ended)
       {
-        var wait = operations == 0 ? 0 : Phone.DialogOpen ? 300 : 110000;
-        if (!queue.TryTake(out var work, wait))
+        var idle = operations <= Phone.OpenDialogs;
+        if (!queue.TryTake(out var work, idle ? 0 : 110000))
         {
-          if (operations > 0 && !Phone.DialogOpen)
+          if (!idle)
             Phone.Print("(the app is not responding)");
           return;
         }
