@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
 using PhoneStub;
 using Xunit;
@@ -84,9 +85,9 @@ public class JobTests : IDisposable
   }
 
   [Fact]
-  public void WithoutServerTheErrorAlertShowsAndTheAppCloses()
+  public async Task WithoutServerTheErrorAlertShowsAndTheAppCloses()
   {
-    server.StopAsync().Wait();
+    await server.StopAsync();
     var screen = Run("answer OK", "type username kim");
     AssertInOrder(screen, "[alert] Error: 인터넷 연결이 원활하지 않아 동작할 수 없습니다. [OK]", "killed: the app has ended");
     Assert.DoesNotContain("> type username", screen);
@@ -200,6 +201,7 @@ public class JobTests : IDisposable
       loginPass + "mgw.groupware.example/ekp/jsp/mobile/fldDsc/list.jsp",
       "[sheet] tel:010-1234-5678: [전화걸기] [문자보내기] [닫기]", "dialer opens tel:010-1234-5678", "messages opens sms:010-8765-4321");
     Assert.DoesNotContain("pmis/main.jsp?menu=1 -> ", screen);
+    Assert.DoesNotContain("fldDsc/list.jsp -> ", screen);
   }
 
   [Fact]
