@@ -63,9 +63,10 @@ namespace PhoneStub
       try
       {
         var launcher = app.GetTypes().First(t => t.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true);
-        Print($"launcher starts {Package} {VersionName}: {launcher.GetCustomAttribute<ActivityAttribute>().Label}");
-        Res(launcher.GetCustomAttribute<ActivityAttribute>().Icon);
-        Res(launcher.GetCustomAttribute<ActivityAttribute>().Theme);
+        var attribute = launcher.GetCustomAttribute<ActivityAttribute>();
+        Print($"launcher starts {Package} {VersionName}: {attribute.Label}");
+        Res(attribute.Icon);
+        Res(attribute.Theme);
         var activity = (Activity)Activator.CreateInstance(launcher);
         Looper.Post(_ => activity.PerformCreate(), null);
         Settle();
