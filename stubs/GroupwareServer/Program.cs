@@ -97,16 +97,16 @@ public static class GroupwareServer
       ("업무연락", "/ekp/note/mobile/moNote.do?cmd=list&noteReq.boxType=I"), ("전자결재", "/ekp/eapp/mobile/app.do?cmd=appMain"),
       ("게시판", "/ekp/board/mobile/list.do"), ("조직도", "/ekp/organization/moDept.do?cmd=getDeptUserTreeOne&node=ROOT"),
       ("공정관리", "/ekp/jsp/daeboc/pmis/main.jsp?menu=1"), ("현장사진", "/ekp/jsp/mobile/fldDsc/list.jsp") }));
+    // A list of posts' attachments, each linked to its download with the file's sequence number.
+    IResult Attachments(string title, IEnumerable<JsonNode> posts, string download) => Html(title, posts.SelectMany(n => n["files"].AsArray()
+      .Select(f => ((string)n["title"] + ": " + (string)f["name"], download + (string)f["seq"]))));
     Page("/ekp/note/mobile/moNote.do", (c, user) => c.Request.Query["cmd"] == "downloadFile"
       ? File(Attachment("notes", c.Request.Query["fileSeq"]))
-      : Html("업무연락", List("notes").Where(n => (string)n["to"] == user).SelectMany(n => n["files"].AsArray()
-          .Select(f => ((string)n["title"] + ": " + (string)f["name"], "/ekp/note/mobile/moNote.do?cmd=downloadFile&fileSeq=" + (string)f["seq"])))));
+      : Attachments("업무연락", List("notes").Where(n => (string)n["to"] == user), "/ekp/note/mobile/moNote.do?cmd=downloadFile&fileSeq="));
     Page("/ekp/eapp/mobile/app.do", (c, user) => c.Request.Query["cmd"] == "download"
       ? File(Attachment("approvals", c.Request.Query["fileSeq"]))
-      : Html("전자결재", List("approvals").Where(n => (string)n["to"] == user).SelectMany(n => n["files"].AsArray()
-          .Select(f => ((string)n["title"] + ": " + (string)f["name"], "/ekp/eapp/mobile/app.do?cmd=download&fileSeq=" + (string)f["seq"])))));
-    Page("/ekp/board/mobile/list.do", (c, user) => Html("게시판", List("board").SelectMany(n => n["files"].AsArray()
-      .Select(f => ((string)n["title"] + ": " + (string)f["name"], "/ekp/board/updn.do?cmd=download&fileSeq=" + (string)f["seq"])))));
+      : Attachments("전자결재", List("approvals").Where(n => (string)n["to"] == user), "/ekp/eapp/mobile/app.do?cmd=download&fileSeq="));
+    Page("/ekp/board/mobile/list.do", (c, user) => Attachments("게시판", List("board"), "/ekp/board/updn.do?cmd=download&fileSeq="));
     Page("/ekp/board/updn.do", (c, user) => File(Attachment("board", c.Request.Query["fileSeq"])));
     Page("/ekp/organization/moDept.do", (c, user) => Html("조직도", List("org").Select(p => ((string)p["name"] + " " + (string)p["dept"], "tel:" + (string)p["tel"]))));
     Page("/ekp/jsp/mobile/setnotice.jsp", (c, user) => Html("알림설정: " + (Tokens.Values.Any(t => t.StartsWith(user + " ")) ? "푸시 알림 켜짐" : "푸시 알림 꺼짐"), new (string, string)[0]));
