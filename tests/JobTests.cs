@@ -52,6 +52,8 @@ public class JobTests : IDisposable
     }
   }
 
+  Action StopServer => () => Task.Run(() => server.StopAsync()).Wait();
+
   string Saved => File.ReadAllText(Path.Combine(data, "properties.json"));
 
   static string FirstScreen(string screen) => screen.Substring(0, screen.IndexOf("\n> "));
@@ -102,6 +104,15 @@ public class JobTests : IDisposable
   }
 
   [Fact]
+  public void LookupWithoutServerAlertsAndLeavesPasswordUsable()
+  {
+    var screen = Run("answer No", StopServer, "type username kim", "done username", "answer OK");
+    AssertInOrder(screen, "> done username", "[alert] Error: 인터넷 연결이 원활하지 않아 동작할 수 없습니다. [OK]", "> answer OK", "  password Entry");
+    Assert.DoesNotContain("password Entry disabled", screen.Substring(screen.LastIndexOf("> answer OK")));
+    Assert.DoesNotContain("ended", screen);
+  }
+
+  [Fact]
   public void LoginScreenAlerts()
   {
     var screen = Run("answer No",
@@ -128,6 +139,11 @@ public class JobTests : IDisposable
     Assert.Contains("settoken.jsp?cmd=userid&userId=kim&device=", screen);
     Assert.Contains("loginPass.jsp?cmd=doMobileLogin&user.userId=kim&user.password=kim1234&user.cmpId=C100000001&user.lang=ko&user.deptId=D110 -> 302", screen);
     Assert.Contains("\"USER_ID\":\"kim\",\"CMP_ID\":\"C100000001\",\"PASSWORD\":\"kim1234\",\"DEPT_ID\":\"D110\"", Saved);
+
+    File.Delete(Path.Combine(data, "properties.json"));
+    var down = Run(Login[..4], StopServer, "tap btnLogin", "answer OK");
+    AssertInOrder(down, "> tap btnLogin", "[alert] alert: not connect server [OK]", "> answer OK", "[WebPage]");
+    Assert.DoesNotContain("ended", down);
   }
 
   [Fact]
@@ -135,10 +151,11 @@ public class JobTests : IDisposable
   {
     Assert.Contains("btnChkBox Button image no_checked.png", Run("answer No", "tap btnChkBox", Login[1..]));
     Assert.DoesNotContain("PASSWORD", Saved);
-    var second = Run("answer No", "tap btnChkBox", "tap btnChkBox", Login[1..]);
+    var second = Run("answer No", "token tok-1", "tap btnChkBox", "tap btnChkBox", Login[1..]);
     Assert.DoesNotContain("[WebPage]", FirstScreen(second));
+    Assert.Contains("\"TOKEN\":\"tok-1\"", Saved);
     var third = FirstScreen(Run("answer No"));
-    AssertInOrder(third, "user.userId=kim&user.password=kim1234", "[WebPage]", "mobile.do \"모바일 홈\"");
+    AssertInOrder(third, "&token=tok-1 -> 200", "user.userId=kim&user.password=kim1234", "[WebPage]", "mobile.do \"모바일 홈\"");
   }
 
   [Fact]
@@ -190,6 +207,10 @@ public class JobTests : IDisposable
     Assert.Equal("receipt scan", File.ReadAllText(Path.Combine(data, "Download", "영수증.jpg")));
     Assert.Equal("company notice", File.ReadAllText(Path.Combine(data, "Download", "공지사항.hwp")));
     Assert.Equal("quotation march", File.ReadAllText(Path.Combine(data, "Download", "견적서 3월.xlsx")));
+
+    var down = Run("answer No", "link 1", StopServer, "link 1", "answer OK", "tap btn_Home");
+    AssertInOrder(down, "[alert] Error: 인터넷 연결이 원활하지 않아 동작할 수 없습니다. [OK]", "> tap btn_Home", "[WebPage]");
+    Assert.DoesNotContain("ended", down);
   }
 
   [Fact]
@@ -197,8 +218,8 @@ public class JobTests : IDisposable
   {
     var screen = Run(Login, "link 5", "link 6", "tap btn_Org", "link 1", "answer 전화걸기", "link 2", "answer 문자보내기");
     var loginPass = "browser opens http://mgw.groupware.example/ekp/jsp/mobile/loginPass.jsp?cmd=doMobileLogin&user.userId=kim&user.password=kim1234&user.cmpId=C100000001&user.lang=ko&user.deptId=D110&url=";
-    AssertInOrder(screen, loginPass + "mgw.groupware.example/ekp/jsp/daeboc/pmis/main.jsp?menu=1",
-      loginPass + "mgw.groupware.example/ekp/jsp/mobile/fldDsc/list.jsp",
+    AssertInOrder(screen, loginPass + "mgw.groupware.example%2Fekp%2Fjsp%2Fdaeboc%2Fpmis%2Fmain.jsp%3Fmenu%3D1",
+      loginPass + "mgw.groupware.example%2Fekp%2Fjsp%2Fmobile%2FfldDsc%2Flist.jsp",
       "[sheet] tel:010-1234-5678: [전화걸기] [문자보내기] [닫기]", "dialer opens tel:010-1234-5678", "messages opens sms:010-8765-4321");
     Assert.DoesNotContain("pmis/main.jsp?menu=1 -> ", screen);
     Assert.DoesNotContain("fldDsc/list.jsp -> ", screen);

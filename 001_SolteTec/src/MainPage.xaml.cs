@@ -99,7 +99,7 @@ namespace SolteTec
         }
         public async void ChkVersion()
         {
-            var client = new HttpClient();
+            using var client = new HttpClient();
             IAppsVersion appsVersion = Xamarin.Forms.DependencyService.Get<IAppsVersion>();
             string strVersion = appsVersion.GetVersion();
 
@@ -269,25 +269,35 @@ namespace SolteTec
             {
                 btnChkBox.ImageSource = "yes_checked.png";
                 gbl_nbtnChkLogin = 1;
-                Application.Current.Properties.Clear();
             }
             else
             {
                 btnChkBox.ImageSource = "no_checked.png";
                 gbl_nbtnChkLogin = 0;
+                Application.Current.Properties.Remove("PASSWORD");
             }
         }
         public async void GetCompany(string UserName)
         {
             string UserInfoData = null;
-            var client = new HttpClient();
+            using var client = new HttpClient();
 
             password.IsEnabled = false;
             String strUrl = App.baseUrl+"/ekp/user.do?cmd=additionalCheck&user.userId=";
             strUrl += UserName;
-            var response = await client.GetStringAsync(strUrl);
-            UserInfoData = response;
-            UserInfoData = UserInfoData.Trim();
+            try
+            {
+                var response = await client.GetStringAsync(strUrl);
+                UserInfoData = response;
+                UserInfoData = UserInfoData.Trim();
+            }
+            catch (Exception )
+            {
+                await DisplayAlert("Error", "인터넷 연결이 원활하지 않아 동작할 수 없습니다.", "OK");
+                gbl_UserName = null;
+                password.IsEnabled = true;
+                return;
+            }
 
             if (UserInfoData.IndexOf("[\"NONE\"]") > 0)
             {
@@ -344,7 +354,7 @@ namespace SolteTec
             string phoneModel = myDev.GetModel();
             IAppsVersion appsVersion = Xamarin.Forms.DependencyService.Get<IAppsVersion>();
             string strVersion = appsVersion.GetVersion();
-            var client = new HttpClient();
+            using var client = new HttpClient();
             String args = null;
 
             String strUserId = Application.Current.Properties["USER_ID"].ToString();
@@ -377,8 +387,16 @@ namespace SolteTec
             strUrl += "&token=";
             strUrl += App.fcm_token;
 
-            var response = await client.GetStringAsync(strUrl);
-            string resultServer = response.Trim().Substring(0, 2);
+            string resultServer;
+            try
+            {
+                var response = await client.GetStringAsync(strUrl);
+                resultServer = response.Trim().Substring(0, 2);
+            }
+            catch (Exception )
+            {
+                resultServer = "";
+            }
             if (resultServer.CompareTo("ok") != 0)
             {
                 await DisplayAlert("alert", "not connect server", "OK");
@@ -387,7 +405,7 @@ namespace SolteTec
 
         public async void SetBadge()
         {
-            var hpClient = new HttpClient();
+            using var hpClient = new HttpClient();
             string args = null;
 
             string strUserId = Application.Current.Properties["USER_ID"].ToString();
@@ -395,32 +413,40 @@ namespace SolteTec
 
             String strUrl = App.baseUrl + "/ekp/jsp/mobile/badgecount.jsp?cmd=cnt&userId=";
             strUrl += strUserId;
-            var response = await hpClient.GetStringAsync(strUrl);
-            string strCount = response.Trim();
-            int badgCnt = Convert.ToInt32(strCount);
+            int badgCnt;
+            try
+            {
+                var response = await hpClient.GetStringAsync(strUrl);
+                string strCount = response.Trim();
+                badgCnt = Convert.ToInt32(strCount);
 
-            strUrl = App.baseMailUrl1+"/interface/newmail.php?module=MSG&userid=";
-            var bytes = System.Text.Encoding.UTF8.GetBytes(strUserId);
-            var encodedString = Convert.ToBase64String(bytes);
-            strUrl += encodedString;
+                strUrl = App.baseMailUrl1+"/interface/newmail.php?module=MSG&userid=";
+                var bytes = System.Text.Encoding.UTF8.GetBytes(strUserId);
+                var encodedString = Convert.ToBase64String(bytes);
+                strUrl += encodedString;
 
-            if (strCmpId == "C669135533")
-            {
-                args = "ZGJjcy5jby5rcg==";
+                if (strCmpId == "C669135533")
+                {
+                    args = "ZGJjcy5jby5rcg==";
+                }
+                else if (strCmpId == "C312740569")
+                {
+                    args = "c2Vvd29uZ29sZi5jby5rcg==";
+                }
+                else
+                {
+                    args = "ZGFlYm8yMS5jby5rcg==";
+                }
+                strUrl += "&domain=";
+                strUrl += args;
+                response = await hpClient.GetStringAsync(strUrl);
+                strCount = response.Trim();
+                badgCnt += Convert.ToInt32(strCount);
             }
-            else if (strCmpId == "C312740569")
+            catch (Exception )
             {
-                args = "c2Vvd29uZ29sZi5jby5rcg==";
+                return;
             }
-            else
-            {
-                args = "ZGFlYm8yMS5jby5rcg==";
-            }
-            strUrl += "&domain=";
-            strUrl += args;
-            response = await hpClient.GetStringAsync(strUrl);
-            strCount = response.Trim();
-            badgCnt += Convert.ToInt32(strCount);
 
             var badgeCount = DependencyService.Get<IBadgeCount>();
             badgeCount.SetBadge(badgCnt, null);

@@ -53,7 +53,7 @@ namespace SolteTec
 
         protected override bool OnBackButtonPressed()
         {
-            if(gbl_strBaseUrl.Equals(App.baseUrl + "/ekp/mobile/mobile.do"))
+            if(gbl_strBaseUrl == App.baseUrl + "/ekp/mobile/mobile.do")
             {
                 return false;
             }
@@ -94,7 +94,7 @@ namespace SolteTec
                 strWebUrl += "&url=";
 
                 strUrl = strUrl.Substring(7);
-                Device.OpenUri(new Uri(strWebUrl+strUrl));
+                Device.OpenUri(new Uri(strWebUrl+WebUtility.UrlEncode(strUrl)));
 
                 e.Cancel = true;
             }
@@ -117,7 +117,7 @@ namespace SolteTec
                 strWebUrl += "&url=";
 
                 strUrl = strUrl.Substring(7);
-                Device.OpenUri(new Uri(strWebUrl + strUrl));
+                Device.OpenUri(new Uri(strWebUrl + WebUtility.UrlEncode(strUrl)));
 
                 e.Cancel = true;
             }
@@ -301,7 +301,7 @@ namespace SolteTec
         public async void SetBadge()
         {
             string userdomain;
-            HttpClient hpClient = new HttpClient();
+            using HttpClient hpClient = new HttpClient();
 
             string strUserId;
             string strCmpId;
@@ -318,37 +318,45 @@ namespace SolteTec
             string strUrl = App.baseUrl + "/ekp/jsp/mobile/badgecount.jsp?cmd=cnt&userId=";
             strUrl += strUserId;
 
-            var result = await hpClient.GetStringAsync(strUrl);
-            result = result.Trim();
-
-            int badgCnt = Convert.ToInt32(result);
-
-            strUrl = App.baseMailUrl1 + "/interface/newmail.php?module=MSG&userid=";
-
-            string textBase64 = System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(strUserId));
-
-            strUrl += textBase64;
-
-            if (strCmpId == "C669135533")
+            int badgCnt;
+            try
             {
-                userdomain = "ZGJjcy5jby5rcg==";
+                var result = await hpClient.GetStringAsync(strUrl);
+                result = result.Trim();
+
+                badgCnt = Convert.ToInt32(result);
+
+                strUrl = App.baseMailUrl1 + "/interface/newmail.php?module=MSG&userid=";
+
+                string textBase64 = System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(strUserId));
+
+                strUrl += textBase64;
+
+                if (strCmpId == "C669135533")
+                {
+                    userdomain = "ZGJjcy5jby5rcg==";
+                }
+                else if (strCmpId == "C312740569")
+                {
+                    userdomain = "c2Vvd29uZ29sZi5jby5rcg==";
+                }
+                else
+                {
+                    userdomain = "ZGFlYm8yMS5jby5rcg==";
+                }
+
+                strUrl += "&domain=";
+                strUrl += userdomain;
+
+                result = await hpClient.GetStringAsync(strUrl);
+                result = result.Trim();
+
+                badgCnt += Convert.ToInt32(result);
             }
-            else if (strCmpId == "C312740569")
+            catch (Exception )
             {
-                userdomain = "c2Vvd29uZ29sZi5jby5rcg==";
+                return;
             }
-            else
-            {
-                userdomain = "ZGFlYm8yMS5jby5rcg==";
-            }
-
-            strUrl += "&domain=";
-            strUrl += userdomain;
-
-            result = await hpClient.GetStringAsync(strUrl);
-            result = result.Trim();
-
-            badgCnt += Convert.ToInt32(result);
 
             IBadgeCount device = DependencyService.Get<IBadgeCount>(DependencyFetchTarget.GlobalInstance);
             device.SetBadge(badgCnt);
@@ -356,7 +364,7 @@ namespace SolteTec
 
         public void GetMailAttachFile(string strUrl)
         {
-            HttpClient hpClient = new HttpClient();
+            using HttpClient hpClient = new HttpClient();
 
             int intValue = strUrl.IndexOf("&filename=");
             string strResult = strUrl.Substring(intValue + 10);
@@ -373,52 +381,59 @@ namespace SolteTec
 
         public async void GetAttachFile(string strUrl)
         {
-            HttpClient hpClient = new HttpClient();
+            using HttpClient hpClient = new HttpClient();
             IDownloadProcessor downloadProcessor = DependencyService.Get<IDownloadProcessor>(DependencyFetchTarget.GlobalInstance);
 
             string strFileInfo;
             string strFileSeq;
             string strFileDoc;
 
-            if (strUrl.IndexOf("moNote.do?cmd=downloadFile&") > 0)  // 중요 업무연락 첨부파일
+            try
             {
-                int intValue = strUrl.IndexOf("fileSeq=");
-                strFileSeq = strUrl.Substring(intValue + 8);
+                if (strUrl.IndexOf("moNote.do?cmd=downloadFile&") > 0)  // 중요 업무연락 첨부파일
+                {
+                    int intValue = strUrl.IndexOf("fileSeq=");
+                    strFileSeq = strUrl.Substring(intValue + 8);
 
-                strFileDoc = App.baseUrl + "/ekp/jsp/mobile/getfilename.jsp?cmd=note&fileseq=";
-                strFileDoc += strFileSeq;
+                    strFileDoc = App.baseUrl + "/ekp/jsp/mobile/getfilename.jsp?cmd=note&fileseq=";
+                    strFileDoc += strFileSeq;
 
-                strFileInfo = await hpClient.GetStringAsync(strFileDoc);
-                strFileInfo = strFileInfo.Trim();
+                    strFileInfo = await hpClient.GetStringAsync(strFileDoc);
+                    strFileInfo = strFileInfo.Trim();
 
-                downloadProcessor.DownloadFromUrl(strUrl, strFileInfo);
+                    downloadProcessor.DownloadFromUrl(strUrl, strFileInfo);
+                }
+                else if (strUrl.IndexOf("app.do?cmd=download&") > 0)  // 전자결제 첨부파일
+                {
+                    int intValue = strUrl.IndexOf("fileSeq=");
+                    strFileSeq = strUrl.Substring(intValue + 8);
+
+                    strFileDoc = App.baseUrl + "/ekp/jsp/mobile/getfilename.jsp?cmd=app&fileseq=";
+                    strFileDoc += strFileSeq;
+
+                    strFileInfo = await hpClient.GetStringAsync(strFileDoc);
+                    strFileInfo = strFileInfo.Trim();
+
+                    downloadProcessor.DownloadFromUrl(strUrl, strFileInfo);
+                }
+                else if (strUrl.IndexOf("board/updn.do?cmd=download&") > 0)  // 게시판 첨부파일
+                {
+                    int intValue = strUrl.IndexOf("fileSeq=");
+                    strFileSeq = strUrl.Substring(intValue + 8);
+
+                    strFileDoc = App.baseUrl + "/ekp/jsp/mobile/getfilename.jsp?cmd=board&fileseq=";
+                    strFileDoc += strFileSeq;
+
+                    strFileInfo = await hpClient.GetStringAsync(strFileDoc);
+                    strFileInfo = strFileInfo.Trim();
+
+                    downloadProcessor.DownloadFromUrl(strUrl, strFileInfo);
+                }            
             }
-            else if (strUrl.IndexOf("app.do?cmd=download&") > 0)  // 전자결제 첨부파일
+            catch (Exception )
             {
-                int intValue = strUrl.IndexOf("fileSeq=");
-                strFileSeq = strUrl.Substring(intValue + 8);
-
-                strFileDoc = App.baseUrl + "/ekp/jsp/mobile/getfilename.jsp?cmd=app&fileseq=";
-                strFileDoc += strFileSeq;
-
-                strFileInfo = await hpClient.GetStringAsync(strFileDoc);
-                strFileInfo = strFileInfo.Trim();
-
-                downloadProcessor.DownloadFromUrl(strUrl, strFileInfo);
+                await DisplayAlert("Error", "인터넷 연결이 원활하지 않아 동작할 수 없습니다.", "OK");
             }
-            else if (strUrl.IndexOf("board/updn.do?cmd=download&") > 0)  // 게시판 첨부파일
-            {
-                int intValue = strUrl.IndexOf("fileSeq=");
-                strFileSeq = strUrl.Substring(intValue + 8);
-
-                strFileDoc = App.baseUrl + "/ekp/jsp/mobile/getfilename.jsp?cmd=board&fileseq=";
-                strFileDoc += strFileSeq;
-
-                strFileInfo = await hpClient.GetStringAsync(strFileDoc);
-                strFileInfo = strFileInfo.Trim();
-
-                downloadProcessor.DownloadFromUrl(strUrl, strFileInfo);
-            }            
         }
     }
 }

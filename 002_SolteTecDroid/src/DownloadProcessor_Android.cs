@@ -27,7 +27,7 @@ namespace SolteTec.Droid
       //권한 확인
       CrossPermissions.Current.RequestPermissionsAsync(Permission.Storage);
 
-      Debug.WriteLine("DownloadFromUrl:{0},{1}", url, filename);
+      System.Diagnostics.Debug.WriteLine("DownloadFromUrl:{0},{1}", url, filename);
 
       //Cookie값을 가져옴
       var cookieManager = Android.Webkit.CookieManager.Instance;

@@ -88,8 +88,7 @@ public static class GroupwareServer
       var session = Guid.NewGuid().ToString("N");
       Sessions[session] = (string)user["USER_ID"];
       c.Response.Cookies.Append("SESSION", session);
-      var raw = c.Request.QueryString.Value;
-      return Results.Redirect(raw.Contains("&url=") ? "http://" + raw.Substring(raw.IndexOf("&url=") + 5) : "/ekp/mobile/mobile.do");
+      return Results.Redirect(q.ContainsKey("url") ? "http://" + q["url"] : "/ekp/mobile/mobile.do");
     });
     app.MapGet("/ekp/jsp/mobile/goAppDown.jsp", () => Html("앱 다운로드", new[] { ("SolteTec " + (string)data["versions"]["android"], "/ekp/jsp/mobile/app.apk") }));
 
