@@ -364,7 +364,7 @@ namespace SolteTec
 
         public void GetMailAttachFile(string strUrl)
         {
-            using HttpClient hpClient = new HttpClient();
+            HttpClient hpClient = new HttpClient();
 
             int intValue = strUrl.IndexOf("&filename=");
             string strResult = strUrl.Substring(intValue + 10);
