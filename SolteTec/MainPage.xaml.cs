@@ -28,7 +28,7 @@ namespace SolteTec
         List<UserInfo> gbl_UserInfo = new List<UserInfo>();
         int nSelectedUserinfo;
         int gbl_nbtnChkLogin = 1;
-        int gbl_nOutoLogin;
+        int gbl_nAutoLogin;
         String gbl_UserName;
 
         public MainPage()
@@ -41,7 +41,7 @@ namespace SolteTec
             {
                 if ( Application.Current.Properties["PASSWORD"] != null  )
                 {
-                    gbl_nOutoLogin = 1;
+                    gbl_nAutoLogin = 1;
                     gbl_nbtnChkLogin = 1;
                     btnChkBox.ImageSource = "yes_checked.png";
                     SetBadge();
@@ -52,7 +52,7 @@ namespace SolteTec
                 }
             }
 
-            if ( gbl_nOutoLogin == 1 )
+            if ( gbl_nAutoLogin == 1 )
             {
                 picker_company.IsVisible = false;
                 SetServerToken();
@@ -106,7 +106,7 @@ namespace SolteTec
             IDeviceInfo myDev = DependencyService.Get<IDeviceInfo>();
             string strMyId = myDev.GetDeviceId();
             string strUserId = null;
-            string UserInfoData = null;
+            string strNewVersion = null;
 
             String strUrl = App.baseUrl + "/ekp/jsp/mobile/update.jsp?os=";
             switch(Device.RuntimePlatform)
@@ -131,8 +131,8 @@ namespace SolteTec
             try
             {
                 var response = await client.GetStringAsync(strUrl);
-                UserInfoData = response;
-                UserInfoData = UserInfoData.Trim();
+                strNewVersion = response;
+                strNewVersion = strNewVersion.Trim();
             }
             catch (Exception )
             {
@@ -141,14 +141,14 @@ namespace SolteTec
                 myAppsClose.closeApps();
             }
 
-            if (UserInfoData == null || UserInfoData.CompareTo(strVersion) <= 0 || UserInfoData == "" || UserInfoData.Length > 20 )
+            if (strNewVersion == null || strNewVersion.CompareTo(strVersion) <= 0 || strNewVersion == "" || strNewVersion.Length > 20 )
             {
                 return;
             }
 
             Device.BeginInvokeOnMainThread(async () =>
             {
-                if (await DisplayAlert("알림", "업데이트를 진행하시겠습니까?\n설치된 버전:" + strVersion + "\n새로운 버전:" + UserInfoData, "Yes", "No" ))
+                if (await DisplayAlert("알림", "업데이트를 진행하시겠습니까?\n설치된 버전:" + strVersion + "\n새로운 버전:" + strNewVersion, "Yes", "No" ))
                 {
                     await Browser.OpenAsync(App.baseUrl + "/ekp/jsp/mobile/goAppDown.jsp", BrowserLaunchMode.SystemPreferred);
                 }
@@ -318,18 +318,18 @@ namespace SolteTec
 
             foreach(JObject o in JArray.Parse(strResult))
             {
-                UserInfo useinfo = new UserInfo();
-                useinfo.DEPT_ID = o["DEPT_ID"].ToString();
-                useinfo.EMP_NAME = o["EMP_NAME"].ToString();
-                useinfo.ADDITION_TEXT = o["ADDITION_TEXT"].ToString();
-                useinfo.USER_ID = o["USER_ID"].ToString();
-                useinfo.EMP_ID = o["EMP_ID"].ToString();
-                useinfo.ADDITION_VALUE = o["ADDITION_VALUE"].ToString();
-                useinfo.DEPT_NAME = o["DEPT_NAME"].ToString();
-                useinfo.PASSWORD = o["PASSWORD"].ToString();
-                useinfo.CMP_ID = o["CMP_ID"].ToString();
-                useinfo.CMP_NAME = o["CMP_NAME"].ToString();
-                gbl_UserInfo.Add(useinfo);
+                UserInfo userInfo = new UserInfo();
+                userInfo.DEPT_ID = o["DEPT_ID"].ToString();
+                userInfo.EMP_NAME = o["EMP_NAME"].ToString();
+                userInfo.ADDITION_TEXT = o["ADDITION_TEXT"].ToString();
+                userInfo.USER_ID = o["USER_ID"].ToString();
+                userInfo.EMP_ID = o["EMP_ID"].ToString();
+                userInfo.ADDITION_VALUE = o["ADDITION_VALUE"].ToString();
+                userInfo.DEPT_NAME = o["DEPT_NAME"].ToString();
+                userInfo.PASSWORD = o["PASSWORD"].ToString();
+                userInfo.CMP_ID = o["CMP_ID"].ToString();
+                userInfo.CMP_NAME = o["CMP_NAME"].ToString();
+                gbl_UserInfo.Add(userInfo);
             }
 
             if (gbl_UserInfo.Count > 1 )
@@ -355,7 +355,7 @@ namespace SolteTec
             IAppsVersion appsVersion = Xamarin.Forms.DependencyService.Get<IAppsVersion>();
             string strVersion = appsVersion.GetVersion();
             using var client = new HttpClient();
-            String args = null;
+            String strCmpDomain = null;
 
             String strUserId = Application.Current.Properties["USER_ID"].ToString();
             String strCmpId = Application.Current.Properties["CMP_ID"].ToString();
@@ -372,17 +372,17 @@ namespace SolteTec
 
             if (strCmpId == "C669135533")
             {
-                args = "ZGJjcy5jby5rcg==";
+                strCmpDomain = "ZGJjcy5jby5rcg==";
             }
             else if (strCmpId == "C312740569")
             {
-                args = "c2Vvd29uZ29sZi5jby5rcg==";
+                strCmpDomain = "c2Vvd29uZ29sZi5jby5rcg==";
             }
             else
             {
-                args = "ZGFlYm8yMS5jby5rcg==";
+                strCmpDomain = "ZGFlYm8yMS5jby5rcg==";
             }
-            strUrl += args;
+            strUrl += strCmpDomain;
 
             strUrl += "&token=";
             strUrl += App.fcm_token;
@@ -406,7 +406,7 @@ namespace SolteTec
         public async void SetBadge()
         {
             using var hpClient = new HttpClient();
-            string args = null;
+            string strCmpDomain = null;
 
             string strUserId = Application.Current.Properties["USER_ID"].ToString();
             string strCmpId = Application.Current.Properties["CMP_ID"].ToString();
@@ -427,18 +427,18 @@ namespace SolteTec
 
                 if (strCmpId == "C669135533")
                 {
-                    args = "ZGJjcy5jby5rcg==";
+                    strCmpDomain = "ZGJjcy5jby5rcg==";
                 }
                 else if (strCmpId == "C312740569")
                 {
-                    args = "c2Vvd29uZ29sZi5jby5rcg==";
+                    strCmpDomain = "c2Vvd29uZ29sZi5jby5rcg==";
                 }
                 else
                 {
-                    args = "ZGFlYm8yMS5jby5rcg==";
+                    strCmpDomain = "ZGFlYm8yMS5jby5rcg==";
                 }
                 strUrl += "&domain=";
-                strUrl += args;
+                strUrl += strCmpDomain;
                 response = await hpClient.GetStringAsync(strUrl);
                 strCount = response.Trim();
                 badgCnt += Convert.ToInt32(strCount);

@@ -158,19 +158,19 @@ namespace SolteTec
 
         private void OnChkMail(object sender, EventArgs e)
         {
-            string srtCmpDomain;
+            string strCmpDomain;
 
             if (gbl_strCmpId == "C669135533")
             {
-                srtCmpDomain = "ZGJjcy5jby5rcg==";
+                strCmpDomain = "ZGJjcy5jby5rcg==";
             }
             else if(gbl_strCmpId == "C312740569")
             {
-                srtCmpDomain = "c2Vvd29uZ29sZi5jby5rcg==";
+                strCmpDomain = "c2Vvd29uZ29sZi5jby5rcg==";
             }
             else
             {
-                srtCmpDomain = "ZGFlYm8yMS5jby5rcg==";
+                strCmpDomain = "ZGFlYm8yMS5jby5rcg==";
             }
             string strWebUrl = App.baseMailUrl2 + "/interface/interface.php?url=INBOX&userid=";
 
@@ -178,7 +178,7 @@ namespace SolteTec
 
             strWebUrl += textBase64;
             strWebUrl += "&domain=";
-            strWebUrl += srtCmpDomain;
+            strWebUrl += strCmpDomain;
 
             Browser.Source = strWebUrl;
 
@@ -289,8 +289,8 @@ namespace SolteTec
                 strUrl += "&device=";
                 strUrl += strDevice;
 
-                IBadgeCount device1 = DependencyService.Get<IBadgeCount>(DependencyFetchTarget.GlobalInstance);
-                device1.SetBadge(0);
+                IBadgeCount badgeCount = DependencyService.Get<IBadgeCount>(DependencyFetchTarget.GlobalInstance);
+                badgeCount.SetBadge(0);
 
                 Browser.Source = strUrl;
                 await this.Navigation.PopModalAsync();
@@ -358,8 +358,8 @@ namespace SolteTec
                 return;
             }
 
-            IBadgeCount device = DependencyService.Get<IBadgeCount>(DependencyFetchTarget.GlobalInstance);
-            device.SetBadge(badgCnt);
+            IBadgeCount badgeCount = DependencyService.Get<IBadgeCount>(DependencyFetchTarget.GlobalInstance);
+            badgeCount.SetBadge(badgCnt);
         }
 
         public void GetMailAttachFile(string strUrl)
