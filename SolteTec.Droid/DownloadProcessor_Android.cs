@@ -60,15 +60,13 @@ namespace SolteTec.Droid
         manager.Enqueue(request);
         Toast.MakeText(Application.Context, "다운로드가 시작되었습니다.\n\n상단 알림을 확인해 주십시오.", ToastLength.Long).Show();
       }
-      catch (Java.Lang.IllegalStateException ex)
+      catch (Java.Lang.IllegalStateException)
       {
         // Both catch blocks only show a retry toast; the exception is not logged or rethrown.
-        ex.StackTrace.ToString();
         Toast.MakeText(Application.Context, "다운로드중 에러가 발생했습니다.\n\n다시 시도해 주십시오.", ToastLength.Long).Show();
       }
-      catch (Java.Lang.RuntimeException ex)
+      catch (Java.Lang.RuntimeException)
       {
-        ex.StackTrace.ToString();
         Toast.MakeText(Application.Context, "다운로드중 에러가 발생했습니다.\n\n다시 시도해 주십시오.", ToastLength.Long).Show();
       }
 

@@ -130,9 +130,7 @@ namespace SolteTec
 
             try
             {
-                var response = await client.GetStringAsync(strUrl);
-                strNewVersion = response;
-                strNewVersion = strNewVersion.Trim();
+                strNewVersion = (await client.GetStringAsync(strUrl)).Trim();
             }
             catch (Exception )
             {
@@ -238,7 +236,6 @@ namespace SolteTec
                 return;
             }
 
-            var sDeptId = picker_company.Items[picker_company.SelectedIndex];
             nSelectedUserinfo = picker_company.SelectedIndex;
         }
 
@@ -287,9 +284,7 @@ namespace SolteTec
             strUrl += UserName;
             try
             {
-                var response = await client.GetStringAsync(strUrl);
-                UserInfoData = response;
-                UserInfoData = UserInfoData.Trim();
+                UserInfoData = (await client.GetStringAsync(strUrl)).Trim();
             }
             catch (Exception )
             {

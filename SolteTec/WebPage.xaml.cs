@@ -364,8 +364,6 @@ namespace SolteTec
 
         public void GetMailAttachFile(string strUrl)
         {
-            HttpClient hpClient = new HttpClient();
-
             int intValue = strUrl.IndexOf("&filename=");
             string strResult = strUrl.Substring(intValue + 10);
 
