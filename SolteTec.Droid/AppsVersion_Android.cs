@@ -17,7 +17,7 @@ namespace SolteTec.Droid
       PackageManager manager = ctx.PackageManager;
       PackageInfo info = manager.GetPackageInfo(ctx.PackageName, PackageInfoFlags.MetaData);
       // Returns the user-facing versionName, not the integer versionCode.
-      return info.VersionName.ToString();
+      return info.VersionName;
     }
   }
 }

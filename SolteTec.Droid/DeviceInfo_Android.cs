@@ -17,7 +17,7 @@ namespace SolteTec.Droid
 
     public string GetModel()
     {
-      return CrossDeviceInfo.Current.Model.ToString();
+      return CrossDeviceInfo.Current.Model;
     }
   }
 }

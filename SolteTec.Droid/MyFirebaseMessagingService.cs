@@ -27,14 +27,14 @@ namespace SolteTec.Droid
       // The channel must exist before posting on API 26 and later; creating it again is harmless.
       CreateNotificationChannel();
       Log.Debug(TAG, "From: " + message.From);
-      Log.Debug(TAG, "Data: " + message.Data["badgeCnt"].ToString());
+      Log.Debug(TAG, "Data: " + message.Data["badgeCnt"]);
 
       int badgeCnt = 0;
-      string title = message.Data["title"].ToString();
-      string messageBody = message.Data["body"].ToString();
+      string title = message.Data["title"];
+      string messageBody = message.Data["body"];
       // badgeCnt must be an integer string, for example "3"; anything else throws a
       // FormatException.
-      badgeCnt = Convert.ToInt32(message.Data["badgeCnt"].ToString());
+      badgeCnt = Convert.ToInt32(message.Data["badgeCnt"]);
       Log.Debug(TAG, "Notification badgeCnt: " + badgeCnt);
       Log.Debug(TAG, "Notification Message Body: " + title);
       Log.Debug(TAG, "Notification Message Body: " + messageBody);

@@ -69,7 +69,7 @@ namespace SolteTec
 
         void Navigating(object sender, WebNavigatingEventArgs e)
         {
-            string strUrl = e.Url.ToString();
+            string strUrl = e.Url;
             gbl_strBaseUrl = strUrl;
 
             if (strUrl.IndexOf("fileSeq=") > 0)
